@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace WellaVan.Models;
 
-public sealed class LauncherConfig
+public sealed partial class LauncherConfig
 {
     public static async Task<LauncherConfig> LoadAsync(string path)
     {

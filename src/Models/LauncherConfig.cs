@@ -4,12 +4,11 @@ using System.Text.Json.Serialization;
 
 namespace WellaVan.Models;
 
-public sealed class LauncherConfig
+public sealed partial class LauncherConfig
 {
     public string ServerName { get; set; } = "Elnenex";
     public string ExecutableName { get; set; } = "Ragexe.exe";
     public string PatchVersionFile { get; set; } = "patch_version.json";
-    public string ManifestFile { get; set; } = "manifest.json";
     public string TargetVersion { get; set; } = "2026.05.28.125611";
     public string NewsUrl { get; set; } = "https://game-server.example/noticias/";
     public string NewsNetworkPath { get; set; } = @"C:\WellaVan\news\elnenex.txt";
@@ -17,23 +16,13 @@ public sealed class LauncherConfig
     public string ServerIp { get; set; } = "203.0.113.10";
     public int ServerPort { get; set; } = 6900;
     public string PlayerCountUrl { get; set; } = "http://203.0.113.10:8888/api/players/count";
-    public string PatchBaseUrl { get; set; } = "http://203.0.113.10/patcher/Rendavio";
     public string LocalExecutable { get; set; } = "Ragexe.exe";
     public string SelectorPath { get; set; } = @"Selector.exe";
     public string ConfigExePath { get; set; } = @"Selector.exe";
     public int ConfigWaitSeconds { get; set; } = 180;
     public string CheckerPath { get; set; } = @"Tools\RendavioChecker.exe";
     public bool EnableChecker { get; set; } = false;
-    public bool UseResumeDownloads { get; set; } = true;
-    public int DownloadMaxRetries { get; set; } = 5;
-    public int DownloadRetryDelaySeconds { get; set; } = 5;
-    public int DownloadBufferSizeKb { get; set; } = 128;
-    public int DownloadTimeoutMinutes { get; set; } = 120;
-    public bool ForceHttp11Downloads { get; set; } = true;
-    public bool UseConnectionCloseForDownloads { get; set; } = true;
-    public string DownloadLogFile { get; set; } = @"RagConfig\download.log";
     public string NetworkLogFile { get; set; } = @"RagConfig\network.log";
-    public string RepairBaseFolder { get; set; } = "repair";
     public string RepairLogFile { get; set; } = @"RagConfig\repair.log";
     public string LogoUrl { get; set; } = "";
     public string DiscordUrl { get; set; } = "https://discord.com";

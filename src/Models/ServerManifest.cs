@@ -18,6 +18,15 @@ public sealed class ServerManifest
     public List<ExecutablePackageEntry> ExecutablePackages { get; set; } = new();
 }
 
+public sealed class PatchEntry
+{
+    public string FromVersion { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string File { get; set; } = "";
+    public string Sha256 { get; set; } = "";
+    public long SizeBytes { get; set; }
+}
+
 public sealed class ExecutablePackageEntry
 {
     public string FromVersion { get; set; } = "";
