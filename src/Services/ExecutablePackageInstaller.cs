@@ -106,6 +106,8 @@ public sealed class ExecutablePackageInstaller
     {
         var combined = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
         var fullRoot = Path.GetFullPath(root);
+        if (!fullRoot.EndsWith(Path.DirectorySeparatorChar))
+            fullRoot += Path.DirectorySeparatorChar;
 
         if (!combined.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Unsafe executable package path: " + relative);

@@ -28,12 +28,73 @@ public sealed class HttpPatchService
         };
     }
 
-    public Task DownloadAndApplyExecutablePackageAsync(
+    public async Task DownloadAndApplyExecutablePackageAsync(
         ExecutablePackageEntry package,
         string root,
         Action<PatchProgressInfo>? progress)
     {
-        return Task.CompletedTask;
+        var tempFolder = Directory.CreateTempSubdirectory("rendavio-exepack-").FullName;
+        var folder = string.IsNullOrWhiteSpace(package.Folder)
+            ? _config.ExecutablePackagesFolder
+            : _config.ExecutablePackagesFolder.TrimEnd('/') + "/" + package.Folder.Trim('/');
+
+        await NetworkLogService.WriteAsync(_config, "ExecutablePackage", $"Executable package download/apply starting. Version={package.Version}, TargetPath={package.TargetPath}, Folder={folder}, Parts={package.Parts.Count}");
+        progress?.Invoke(new PatchProgressInfo { Stage = PatchStage.Preparing, Message = "Preparing " + package.TargetPath });
+
+        try
+        {
+            var packedPath = Path.Combine(tempFolder, "package" + _config.WrappedExecutableExtension);
+            await using (var packed = File.Create(packedPath))
+            {
+                for (var i = 0; i < package.Parts.Count; i++)
+                {
+                    var partPath = Path.Combine(tempFolder, "part" + i);
+                    await DownloadFileAsync(BuildUrl(folder + "/" + package.Parts[i]), partPath, 0, progress, package.Parts[i]);
+
+                    var piece = package.PartsAreBase64Text
+                        ? Convert.FromBase64String(await File.ReadAllTextAsync(partPath))
+                        : await File.ReadAllBytesAsync(partPath);
+                    await packed.WriteAsync(piece);
+                }
+            }
+
+            progress?.Invoke(new PatchProgressInfo
+            {
+                Stage = PatchStage.Verifying,
+                Percent = 100,
+                Message = "Verifying " + package.TargetPath
+            });
+
+            var decodedPath = Path.Combine(tempFolder, "decoded");
+            await ExecutablePackageCodec.DecodeFileAsync(packedPath, decodedPath, _config);
+
+            var hasSha256 = !string.IsNullOrWhiteSpace(package.Sha256) && !package.Sha256.Contains("PUT_SHA256", StringComparison.OrdinalIgnoreCase);
+            if (_config.RequirePatchSha256 && !hasSha256)
+                throw new InvalidOperationException($"Executable package {package.TargetPath} is missing a valid SHA256 hash in manifest.json.");
+
+            if (hasSha256 && !(await HashHelper.Sha256FileAsync(decodedPath)).Equals(package.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException($"Executable package hash mismatch: {package.TargetPath}");
+
+            progress?.Invoke(new PatchProgressInfo
+            {
+                Stage = PatchStage.Installing,
+                Percent = 100,
+                Message = "Installing " + package.TargetPath
+            });
+            await new ExecutablePackageInstaller(_config, root).InstallDecodedAsync(decodedPath, package.TargetPath);
+        }
+        finally
+        {
+            Directory.Delete(tempFolder, recursive: true);
+        }
+
+        progress?.Invoke(new PatchProgressInfo
+        {
+            Stage = PatchStage.Completed,
+            Percent = 100,
+            Message = "Executable package " + package.TargetPath + " installed."
+        });
+        await NetworkLogService.WriteAsync(_config, "ExecutablePackage", "Executable package installed successfully: " + package.TargetPath);
     }
 
     public async Task<ServerManifest> DownloadManifestAsync()
