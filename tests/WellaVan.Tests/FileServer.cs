@@ -15,6 +15,8 @@ public sealed class FileServer : IDisposable
 
     public string Root { get; } = NewFolder();
     public string BaseUrl { get; }
+    public bool HonourRange { get; set; }
+    public string? LastRange { get; private set; }
 
     public FileServer()
     {
@@ -69,6 +71,15 @@ public sealed class FileServer : IDisposable
             }
 
             var content = await File.ReadAllBytesAsync(path);
+            LastRange = context.Request.Headers["Range"];
+            if (HonourRange && LastRange is not null)
+            {
+                var from = int.Parse(LastRange["bytes=".Length..].TrimEnd('-'));
+                context.Response.StatusCode = 206;
+                context.Response.AddHeader("Content-Range", $"bytes {from}-{content.Length - 1}/{content.Length}");
+                content = content[from..];
+            }
+
             context.Response.ContentLength64 = content.Length;
             await context.Response.OutputStream.WriteAsync(content);
             context.Response.Close();
