@@ -109,6 +109,7 @@ public sealed class LauncherSelfUpdateService
         var script = new List<string>
         {
             "@echo off",
+            "chcp 65001 >nul",
             "setlocal enableextensions",
             "set \"ROOT=" + EscapeBatch(cleanRoot) + "\"",
             "set \"SRC=" + EscapeBatch(extractDir) + "\"",
@@ -142,7 +143,7 @@ public sealed class LauncherSelfUpdateService
         };
 
 
-        await File.WriteAllLinesAsync(updaterScript, script, Encoding.ASCII);
+        await File.WriteAllLinesAsync(updaterScript, script, new UTF8Encoding(false));
 
         progress?.Invoke(new PatchProgressInfo
         {

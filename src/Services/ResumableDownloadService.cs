@@ -53,11 +53,11 @@ public sealed class ResumableDownloadService
             {
                 var resume = _config.UseResumeDownloads;
 
-                if (attempt >= 4 && File.Exists(partialPath))
+                if (File.Exists(partialPath))
                 {
                     var partialLength = new FileInfo(partialPath).Length;
 
-                    if (partialLength == 0)
+                    if ((attempt >= 4 && partialLength == 0) || (expectedBytes > 0 && partialLength >= expectedBytes))
                     {
                         resume = false;
                     }

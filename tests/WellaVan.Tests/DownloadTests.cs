@@ -25,6 +25,20 @@ public class DownloadTests
     }
 
     [Fact]
+    public async Task DownloadAsync_DiscardsPartialFileNoShorterThanExpected()
+    {
+        using var server = new FileServer { HonourRange = true };
+        server.Add("patches/big.bin", Served);
+        var destination = Path.Combine(FileServer.NewFolder(), "big.bin");
+        await File.WriteAllBytesAsync(destination + ".download", [.. Served, .. Served]);
+
+        await new ResumableDownloadService(server.Config()).DownloadAsync(server.BaseUrl + "patches/big.bin", destination, Served.Length, "big.bin", null);
+
+        Assert.Null(server.LastRange);
+        Assert.Equal(Served, await File.ReadAllBytesAsync(destination));
+    }
+
+    [Fact]
     public async Task DownloadAsync_SizeMismatchFailsAfterMaxRetries()
     {
         using var server = new FileServer { HonourRange = true };

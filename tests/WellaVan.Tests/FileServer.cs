@@ -75,6 +75,12 @@ public sealed class FileServer : IDisposable
             if (HonourRange && LastRange is not null)
             {
                 var from = int.Parse(LastRange["bytes=".Length..].TrimEnd('-'));
+                if (from >= content.Length)
+                {
+                    context.Response.StatusCode = 416;
+                    context.Response.Close();
+                    continue;
+                }
                 context.Response.StatusCode = 206;
                 context.Response.AddHeader("Content-Range", $"bytes {from}-{content.Length - 1}/{content.Length}");
                 content = content[from..];

@@ -40,7 +40,7 @@ public class RepairAndLauncherUpdateTests
     [Fact]
     public async Task DownloadLauncherUpdate_WritesUpdaterScriptThatRecordsTargetVersion()
     {
-        var root = FileServer.NewFolder();
+        var root = Path.Combine(FileServer.NewFolder(), "Spieler ö");
 
         var script = await File.ReadAllTextAsync(await DownloadLauncherUpdateAsync(root, FileServer.Zip("WellaVan.exe"), sha256: null));
 
